@@ -1,0 +1,550 @@
+using System;
+using System.Runtime.InteropServices;
+using System.ServiceModel;
+using KBpGadocBD.ServiceReference;
+using KactusDiscovery;
+using Midas;
+
+namespace KBpGadocBD
+{
+    /// <summary>
+    /// The fixed Guid and ProgId are the registration the legacy client binds to, and AutoDual
+    /// exposes the class members for early binding. Changing any of them breaks existing COM
+    /// clients.
+    /// </summary>
+    [ComVisible(true), Guid("C31FFB04-498F-4E08-988B-B07659598BE6"), ProgId("KBpGadocBD.KBpGadoc"), ClassInterface(ClassInterfaceType.AutoDual)]
+    public class KBpGadoc : IKactusBridge, IAppServer, IDisposable
+    {
+        /// <summary>
+        /// This is a session-required WCF channel. After a fault it cannot be reused and has to be
+        /// rebuilt through Set_Appserver.
+        /// </summary>
+        private IKBpGadocWCF com;
+        private object g_data_in;
+        private object g_data_out;
+        private string g_Txterror;
+        private string g_valueA;
+        private string g_valueB;
+        /// <summary>
+        /// This fixed inactivity message replaces the exception text for timeouts and, in several
+        /// methods, for communication failures.
+        /// </summary>
+        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
+        {
+            try
+            {
+                object obj2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                // A null result goes back to COM as DBNull.Value rather than null. The other
+                // methods return null results unchanged.
+                if (obj2 == null)
+                {
+                    return DBNull.Value;
+                }
+                return obj2;
+            }
+            catch (FaultException exception)
+            {
+                // Service faults pass only their message to COM. Unexpected exceptions below also
+                // prefix the exception type name.
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                // After a lost connection, the bridge reconnects, logs in again and resends the
+                // whole update once. A second failure during the retry is not caught here and
+                // reaches the COM caller as whatever exception the retry raised.
+                InicializaServer();
+                object obj3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj3 == null)
+                {
+                    return DBNull.Value;
+                }
+                return obj3;
+            }
+            catch (TimeoutException)
+            {
+                // A timeout is retried in the same way. The first attempt may already have been
+                // applied on the server, so the delta can be sent twice.
+                InicializaServer();
+                object obj4 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (obj4 == null)
+                {
+                    return DBNull.Value;
+                }
+                return obj4;
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
+        {
+            // A null CommandText is sent as an empty string rather than as null.
+            if (CommandText == null)
+            {
+                CommandText = "";
+            }
+            if (Params is DBNull)
+            {
+                Params = "";
+            }
+            // Any non-array Params, including a DBNull turned into "" above, is wrapped in a
+            // one-element array, because the service contract takes object[] by reference. An
+            // object[] is passed through as it is.
+            object[] objArray = (Params is object[] && !(Params is DBNull)) ? ((object[])Params) : new object[] { Params };
+            try
+            {
+                object obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                // Params is reset to "" after every successful call, so the caller never receives
+                // the array the service may have written back through the ref parameter.
+                Params = "";
+                return obj2;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                object obj3 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                Params = "";
+                return obj3;
+            }
+            catch (TimeoutException)
+            {
+                InicializaServer();
+                object obj4 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                Params = "";
+                return obj4;
+            }
+            catch (Exception exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + exception3.Message);
+            }
+        }
+
+        public object AS_DataRequest(string ProviderName, object Data)
+        {
+            // DBNull becomes a one-element array holding "". Any other value must already be an
+            // object[], or the cast throws InvalidCastException, which the outer catch does not
+            // cover because the cast runs before the try block.
+            object[] objArray = (!(Data is DBNull)) ? ((object[])Data) : new object[] { "" };
+            try
+            {
+                return com.AS_DataRequest(ProviderName, objArray);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_DataRequest(ProviderName, objArray);
+            }
+            catch (TimeoutException exception3)
+            {
+                // Here a timeout is not retried. The caller gets the fixed inactivity message,
+                // prefixed by the exception type name.
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public object AS_GetProviderNames()
+        {
+            try
+            {
+                return com.AS_GetProviderNames();
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetProviderNames();
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public object AS_GetParams(string ProviderName, ref object OwnerData)
+        {
+            try
+            {
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
+        {
+            try
+            {
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
+        {
+            try
+            {
+                com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                // AS_Execute never reconnects. A communication failure surfaces as a COMException
+                // carrying the original message.
+                throw new COMException(exception2.Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
+        {
+            try
+            {
+                // The raw input is kept so that InicializaServer can repeat this login after a
+                // reconnect.
+                g_data_in = p_data_in;
+                // This cast requires an object[]. A DBNull or any other non-array input ends up in
+                // the general catch as a COMException.
+                object[] p_data_in1 = (object[])p_data_in;
+                object[] o;
+                int num = com.ProgramLogin(p_data_in1, out o, out p_txtError);
+                p_data_out = o;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                // Unlike the other methods, a communication failure or timeout during login does
+                // not throw. It returns 0, with p_data_out set to 0 and p_txtError set to the
+                // exception message. InicializaServer therefore treats such a failed relogin as
+                // success and goes on with the retry.
+                p_data_out = 0;
+                p_txtError = exception2.Message;
+                return 0;
+            }
+            catch (TimeoutException exception3)
+            {
+                p_data_out = 0;
+                p_txtError = exception3.Message;
+                return 0;
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.Message);
+            }
+        }
+
+        public int Generic(object pDataIN, out object pDataOUT)
+        {
+            // This follows the same DBNull rule as AS_DataRequest. A non-DBNull value that is not
+            // an object[] throws before the try block and reaches the COM caller unwrapped.
+            object[] pDataIN1 = (!(pDataIN is DBNull)) ? ((object[])pDataIN) : new object[] { "" };
+            try
+            {
+                object[] o;
+                int num = com.Generic(pDataIN1, out o);
+                pDataOUT = o;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                // Generic does not reconnect after a communication failure. It reports the fixed
+                // inactivity message instead.
+                throw new COMException(exception2.GetType().FullName + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + exception4.Message);
+            }
+        }
+
+        public DateTime BuscarFechaServidor()
+        {
+            try
+            {
+                return com.BuscarFechaServidor();
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public void ActualizarSalidas(string pStCodProg)
+        {
+            try
+            {
+                com.ActualizarSalidas(pStCodProg);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public void BuscarPathProgramaArreglo(object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object pDataOUT)
+        {
+            try
+            {
+                object[] pArrPrograma1 = (object[])pArrPrograma;
+                object[] o;
+                com.BuscarPathProgramaArreglo(pArrPrograma1, pStParams, pStTipUsua, pStCodUsua, out o);
+                pDataOUT = o;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public int GenerarRMT(object pDataIN)
+        {
+            try
+            {
+                object[] pDataIN1 = (object[])pDataIN;
+                return com.GenerarRMT(pDataIN1);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public void AsignaEmpresa(object pDataIN)
+        {
+            try
+            {
+                object[] pDataIN1 = (object[])pDataIN;
+                com.AsignaEmpresa(pDataIN1);
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException exception2)
+            {
+                throw new COMException(exception2.GetType().FullName + "  " + Message);
+            }
+            catch (TimeoutException exception3)
+            {
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
+        {
+            try
+            {
+                object[] pDataIN1 = (object[])pDataIN;
+                object[] o;
+                int num = com.EjecutarSQL(pDataIN1, out o, out pStError);
+                pDataOUT = o;
+                return num;
+            }
+            catch (FaultException exception)
+            {
+                throw new COMException(exception.Message);
+            }
+            catch (CommunicationException)
+            {
+                // The SQL call is retried once after reconnecting. The input is cast again because
+                // the first cast lives inside the try block.
+                InicializaServer();
+                object[] objArray2 = (object[])pDataIN;
+                object[] objArray3;
+                int num2 = com.EjecutarSQL(objArray2, out objArray3, out pStError);
+                pDataOUT = objArray3;
+                return num2;
+            }
+            catch (TimeoutException)
+            {
+                // The timeout retry reruns the statement, so a statement that already ran on the
+                // server before the timeout may run twice.
+                InicializaServer();
+                object[] objArray4 = (object[])pDataIN;
+                object[] objArray5;
+                int num3 = com.EjecutarSQL(objArray4, out objArray5, out pStError);
+                pDataOUT = objArray5;
+                return num3;
+            }
+            catch (Exception exception4)
+            {
+                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+            }
+        }
+
+        /// <summary>
+        /// This rebuilds the channel from the last values passed to Set_Appserver and replays the
+        /// last ProgramLogin input. It therefore assumes both have been called at least once,
+        /// because before that g_valueA, g_valueB and g_data_in are still null.
+        /// </summary>
+        private void InicializaServer()
+        {
+            Set_Appserver(g_valueA, g_valueB);
+            // A login result of 1 is treated as failure, and the server's error text is thrown as
+            // a COMException. Any other result lets the retry go ahead.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            {
+                throw new COMException(g_Txterror);
+            }
+        }
+
+        /// <summary>
+        /// Set_Appserver must be called before any other member, because every call goes through
+        /// com, which is null until this method runs. The arguments are stored so that
+        /// InicializaServer can rebuild the channel later.
+        /// </summary>
+        public void Set_Appserver(string valueA, string valueB)
+        {
+            g_valueA = valueA;
+            g_valueB = valueB;
+            // Each call creates a new channel, and the previous channel is not closed here.
+            com = new ServiceWrapper<IKBpGadocWCF>(valueA, valueB).Channel;
+        }
+
+        /// <summary>
+        /// A faulted channel must be aborted, because calling Close on a faulted WCF channel
+        /// throws. Otherwise the channel is closed normally.
+        /// </summary>
+        public void Dispose()
+        {
+            if (com != null)
+            {
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
+                {
+                    ((IClientChannel)com).Abort();
+                }
+                else
+                {
+                    ((ICommunicationObject)((IClientChannel)com)).Close();
+                }
+            }
+        }
+    }
+}
