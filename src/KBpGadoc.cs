@@ -62,17 +62,12 @@ namespace KBpGadocBD
                 }
                 return obj3;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception2)
             {
-                // A timeout is retried in the same way. The first attempt may already have been
-                // applied on the server, so the delta can be sent twice.
+                // After a timeout the bridge reconnects and logs in again but does not resend,
+                // because the first attempt may already have been applied on the server.
                 InicializaServer();
-                object obj4 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj4 == null)
-                {
-                    return DBNull.Value;
-                }
-                return obj4;
+                throw new COMException(exception2.GetType().FullName + Message);
             }
             catch (Exception exception3)
             {
@@ -281,18 +276,17 @@ namespace KBpGadocBD
             catch (CommunicationException exception2)
             {
                 // Unlike the other methods, a communication failure or timeout during login does
-                // not throw. It returns 0, with p_data_out set to 0 and p_txtError set to the
-                // exception message. InicializaServer therefore treats such a failed relogin as
-                // success and goes on with the retry.
+                // not throw. It returns 1, as a refused login does, with p_data_out set to 0 and
+                // p_txtError set to the exception message, so InicializaServer throws it.
                 p_data_out = 0;
                 p_txtError = exception2.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException exception3)
             {
                 p_data_out = 0;
                 p_txtError = exception3.Message;
-                return 0;
+                return 1;
             }
             catch (Exception exception4)
             {
@@ -482,16 +476,12 @@ namespace KBpGadocBD
                 pDataOUT = objArray3;
                 return num2;
             }
-            catch (TimeoutException)
+            catch (TimeoutException exception3)
             {
-                // The timeout retry reruns the statement, so a statement that already ran on the
-                // server before the timeout may run twice.
+                // The statement is not rerun after a timeout, because it may already have run on
+                // the server. The bridge only reconnects and logs in again.
                 InicializaServer();
-                object[] objArray4 = (object[])pDataIN;
-                object[] objArray5;
-                int num3 = com.EjecutarSQL(objArray4, out objArray5, out pStError);
-                pDataOUT = objArray5;
-                return num3;
+                throw new COMException(exception3.GetType().FullName + "  " + Message);
             }
             catch (Exception exception4)
             {
@@ -524,7 +514,11 @@ namespace KBpGadocBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call creates a new channel, and the previous channel is not closed here.
+            // Each call creates a new channel, and the previous channel is aborted here.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new ServiceWrapper<IKBpGadocWCF>(valueA, valueB).Channel;
         }
 

@@ -120,7 +120,7 @@ namespace KBpGadocBD.Tests
         }
 
         [Fact]
-        public void AfterInactivity_RetryingCallsLogInAgainAndTheOthersReportIt()
+        public void AfterInactivity_GetRecordsRetriesAndTheOthersReportIt()
         {
             int port = FreePort();
             using (StandInHost.Open(port, Users, TimeSpan.FromSeconds(1)))
@@ -131,11 +131,15 @@ namespace KBpGadocBD.Tests
                 object parameters = "";
                 Thread.Sleep(2000);
                 Assert.Equal(new object[0], bridge.AS_GetRecords("Idle", 0, out count, 0, "", ref parameters, ref ownerData));
+                // A timeout may come after the server applied the call, so updates and SQL are not
+                // resent; the bridge logs in again for the next call.
                 Thread.Sleep(2000);
-                Assert.Equal(DBNull.Value, bridge.AS_ApplyUpdates("Idle", "x", 0, out count, ref ownerData));
+                Assert.Equal(typeof(TimeoutException).FullName + Inactivity, Assert.Throws<COMException>(() => bridge.AS_ApplyUpdates("Idle", "x", 0, out count, ref ownerData)).Message);
+                Assert.Equal(DBNull.Value, bridge.AS_ApplyUpdates("Idle", "y", 0, out count, ref ownerData));
                 object dataOut;
                 string error;
                 Thread.Sleep(2000);
+                Assert.Equal(typeof(TimeoutException).FullName + "  " + Inactivity, Assert.Throws<COMException>(() => bridge.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error)).Message);
                 Assert.Equal(0, bridge.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
                 Thread.Sleep(2000);
                 Assert.Equal(typeof(TimeoutException).FullName + Inactivity, Assert.Throws<COMException>(() => bridge.AS_GetProviderNames()).Message);
