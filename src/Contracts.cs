@@ -8,7 +8,7 @@ namespace KBpGadocBD
     [ComVisible(true), Guid("752D5E7E-9A8B-4F81-8BD2-F9DDAA2BAE11")]
     public interface IKactusBridge
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string server, string service);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);

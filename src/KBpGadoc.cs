@@ -23,8 +23,8 @@ namespace KBpGadocBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_server;
+        private string g_service;
         /// <summary>
         /// This fixed inactivity message replaces the exception text for timeouts and, in several
         /// methods, for communication failures.
@@ -492,11 +492,11 @@ namespace KBpGadocBD
         /// <summary>
         /// This rebuilds the channel from the last values passed to Set_Appserver and replays the
         /// last ProgramLogin input. It therefore assumes both have been called at least once,
-        /// because before that g_valueA, g_valueB and g_data_in are still null.
+        /// because before that g_server, g_service and g_data_in are still null.
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_server, g_service);
             // A login result of 1 is treated as failure, and the server's error text is thrown as
             // a COMException. Any other result lets the retry go ahead.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
@@ -510,16 +510,16 @@ namespace KBpGadocBD
         /// com, which is null until this method runs. The arguments are stored so that
         /// InicializaServer can rebuild the channel later.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string server, string service)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_server = server;
+            g_service = service;
             // Each call creates a new channel, and the previous channel is aborted here.
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new ServiceWrapper<IKBpGadocWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKBpGadocWCF>(server, service).Channel;
         }
 
         /// <summary>

@@ -8,16 +8,16 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens a session channel for contract T to the service valueB on the server valueA
-    /// (host:port), at net.tcp://{valueA}/{valueB}.
+    /// Opens a session channel for contract T to the named service on the server (host:port), at
+    /// net.tcp://{server}/{service}.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string server, string service)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + server + "/" + service));
             KnownTypesSerializerBehavior.Apply(factory.Endpoint);
             Channel = factory.CreateChannel();
         }
