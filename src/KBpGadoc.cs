@@ -34,14 +34,14 @@ namespace KBpGadocBD
         {
             try
             {
-                object obj2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result goes back to COM as DBNull.Value rather than null. The other
                 // methods return null results unchanged.
-                if (obj2 == null)
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj2;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -55,23 +55,23 @@ namespace KBpGadocBD
                 // whole update once. A second failure during the retry is not caught here and
                 // reaches the COM caller as whatever exception the retry raised.
                 InicializaServer();
-                object obj3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (obj3 == null)
+                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (result == null)
                 {
                     return DBNull.Value;
                 }
-                return obj3;
+                return result;
             }
-            catch (TimeoutException exception2)
+            catch (TimeoutException exception)
             {
                 // After a timeout the bridge reconnects and logs in again but does not resend,
                 // because the first attempt may already have been applied on the server.
                 InicializaServer();
-                throw new COMException(exception2.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -89,14 +89,14 @@ namespace KBpGadocBD
             // Any non-array Params, including a DBNull turned into "" above, is wrapped in a
             // one-element array, because the service contract takes object[] by reference. An
             // object[] is passed through as it is.
-            object[] objArray = (Params is object[] && !(Params is DBNull)) ? ((object[])Params) : new object[] { Params };
+            object[] paramsArray = Params is object[] ? (object[])Params : new object[] { Params };
             try
             {
-                object obj2 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 // Params is reset to "" after every successful call, so the caller never receives
                 // the array the service may have written back through the ref parameter.
                 Params = "";
-                return obj2;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -105,20 +105,20 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object obj3 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return obj3;
+                return result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object obj4 = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objArray, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
-                return obj4;
+                return result;
             }
-            catch (Exception exception3)
+            catch (Exception exception)
             {
-                throw new COMException(exception3.GetType().FullName + exception3.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -127,10 +127,10 @@ namespace KBpGadocBD
             // DBNull becomes a one-element array holding "". Any other value must already be an
             // object[], or the cast throws InvalidCastException, which the outer catch does not
             // cover because the cast runs before the try block.
-            object[] objArray = (!(Data is DBNull)) ? ((object[])Data) : new object[] { "" };
+            object[] dataArray = !(Data is DBNull) ? (object[])Data : new object[] { "" };
             try
             {
-                return com.AS_DataRequest(ProviderName, objArray);
+                return com.AS_DataRequest(ProviderName, dataArray);
             }
             catch (FaultException exception)
             {
@@ -139,17 +139,17 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, objArray);
+                return com.AS_DataRequest(ProviderName, dataArray);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 // Here a timeout is not retried. The caller gets the fixed inactivity message,
                 // prefixed by the exception type name.
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -168,13 +168,13 @@ namespace KBpGadocBD
                 InicializaServer();
                 return com.AS_GetProviderNames();
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -193,13 +193,13 @@ namespace KBpGadocBD
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -218,13 +218,13 @@ namespace KBpGadocBD
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -238,19 +238,19 @@ namespace KBpGadocBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
                 // AS_Execute never reconnects. A communication failure surfaces as a COMException
                 // carrying the original message.
-                throw new COMException(exception2.Message);
+                throw new COMException(exception.Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -261,36 +261,35 @@ namespace KBpGadocBD
                 // The raw input is kept so that InicializaServer can repeat this login after a
                 // reconnect.
                 g_data_in = p_data_in;
+                object[] dataOut;
                 // This cast requires an object[]. A DBNull or any other non-array input ends up in
                 // the general catch as a COMException.
-                object[] p_data_in1 = (object[])p_data_in;
-                object[] o;
-                int num = com.ProgramLogin(p_data_in1, out o, out p_txtError);
-                p_data_out = o;
-                return num;
+                int result = com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
+                p_data_out = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
                 // Unlike the other methods, a communication failure or timeout during login does
                 // not throw. It returns 1, as a refused login does, with p_data_out set to 0 and
                 // p_txtError set to the exception message, so InicializaServer throws it.
                 p_data_out = 0;
-                p_txtError = exception2.Message;
+                p_txtError = exception.Message;
                 return 1;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 p_data_out = 0;
-                p_txtError = exception3.Message;
+                p_txtError = exception.Message;
                 return 1;
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.Message);
+                throw new COMException(exception.Message);
             }
         }
 
@@ -298,31 +297,31 @@ namespace KBpGadocBD
         {
             // This follows the same DBNull rule as AS_DataRequest. A non-DBNull value that is not
             // an object[] throws before the try block and reaches the COM caller unwrapped.
-            object[] pDataIN1 = (!(pDataIN is DBNull)) ? ((object[])pDataIN) : new object[] { "" };
+            object[] dataArray = !(pDataIN is DBNull) ? (object[])pDataIN : new object[] { "" };
             try
             {
-                object[] o;
-                int num = com.Generic(pDataIN1, out o);
-                pDataOUT = o;
-                return num;
+                object[] dataOut;
+                int result = com.Generic(dataArray, out dataOut);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
                 // Generic does not reconnect after a communication failure. It reports the fixed
                 // inactivity message instead.
-                throw new COMException(exception2.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + exception4.Message);
+                throw new COMException(exception.GetType().FullName + exception.Message);
             }
         }
 
@@ -336,17 +335,17 @@ namespace KBpGadocBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -360,17 +359,17 @@ namespace KBpGadocBD
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -378,26 +377,25 @@ namespace KBpGadocBD
         {
             try
             {
-                object[] pArrPrograma1 = (object[])pArrPrograma;
-                object[] o;
-                com.BuscarPathProgramaArreglo(pArrPrograma1, pStParams, pStTipUsua, pStCodUsua, out o);
-                pDataOUT = o;
+                object[] dataOut;
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                pDataOUT = dataOut;
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -405,24 +403,23 @@ namespace KBpGadocBD
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;
-                return com.GenerarRMT(pDataIN1);
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -430,24 +427,23 @@ namespace KBpGadocBD
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN1);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException exception)
             {
                 throw new COMException(exception.Message);
             }
-            catch (CommunicationException exception2)
+            catch (CommunicationException exception)
             {
-                throw new COMException(exception2.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -455,11 +451,10 @@ namespace KBpGadocBD
         {
             try
             {
-                object[] pDataIN1 = (object[])pDataIN;
-                object[] o;
-                int num = com.EjecutarSQL(pDataIN1, out o, out pStError);
-                pDataOUT = o;
-                return num;
+                object[] dataOut;
+                int result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
             catch (FaultException exception)
             {
@@ -470,22 +465,21 @@ namespace KBpGadocBD
                 // The SQL call is retried once after reconnecting. The input is cast again because
                 // the first cast lives inside the try block.
                 InicializaServer();
-                object[] objArray2 = (object[])pDataIN;
-                object[] objArray3;
-                int num2 = com.EjecutarSQL(objArray2, out objArray3, out pStError);
-                pDataOUT = objArray3;
-                return num2;
+                object[] dataOut;
+                int result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                pDataOUT = dataOut;
+                return result;
             }
-            catch (TimeoutException exception3)
+            catch (TimeoutException exception)
             {
                 // The statement is not rerun after a timeout, because it may already have run on
                 // the server. The bridge only reconnects and logs in again.
                 InicializaServer();
-                throw new COMException(exception3.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + Message);
             }
-            catch (Exception exception4)
+            catch (Exception exception)
             {
-                throw new COMException(exception4.GetType().FullName + "  " + exception4.Message);
+                throw new COMException(exception.GetType().FullName + "  " + exception.Message);
             }
         }
 
@@ -536,7 +530,7 @@ namespace KBpGadocBD
                 }
                 else
                 {
-                    ((ICommunicationObject)((IClientChannel)com)).Close();
+                    ((IClientChannel)com).Close();
                 }
             }
         }
