@@ -19,7 +19,7 @@ namespace KBpGadocBD
         /// This is a session-required WCF channel. After a fault it cannot be reused and has to be
         /// rebuilt through Set_Appserver.
         /// </summary>
-        private IKBpGadocWCF com;
+        private IKBpGadocWCF channel;
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
@@ -29,12 +29,12 @@ namespace KBpGadocBD
         /// This fixed inactivity message replaces the exception text for timeouts and, in several
         /// methods, for communication failures.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
             try
             {
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object result = channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 // A null result goes back to COM as DBNull.Value rather than null. The other
                 // methods return null results unchanged.
                 if (result == null)
@@ -55,7 +55,7 @@ namespace KBpGadocBD
                 // whole update once. A second failure during the retry is not caught here and
                 // reaches the COM caller as whatever exception the retry raised.
                 InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                object result = channel.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 if (result == null)
                 {
                     return DBNull.Value;
@@ -67,7 +67,7 @@ namespace KBpGadocBD
                 // After a timeout the bridge reconnects and logs in again but does not resend,
                 // because the first attempt may already have been applied on the server.
                 InicializaServer();
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -92,7 +92,7 @@ namespace KBpGadocBD
             object[] paramsArray = Params is object[] ? (object[])Params : new object[] { Params };
             try
             {
-                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 // Params is reset to "" after every successful call, so the caller never receives
                 // the array the service may have written back through the ref parameter.
                 Params = "";
@@ -105,14 +105,14 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
                 return result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
+                object result = channel.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref paramsArray, ref OwnerData);
                 Params = "";
                 return result;
             }
@@ -130,7 +130,7 @@ namespace KBpGadocBD
             object[] dataArray = !(Data is DBNull) ? (object[])Data : new object[] { "" };
             try
             {
-                return com.AS_DataRequest(ProviderName, dataArray);
+                return channel.AS_DataRequest(ProviderName, dataArray);
             }
             catch (FaultException exception)
             {
@@ -139,13 +139,13 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, dataArray);
+                return channel.AS_DataRequest(ProviderName, dataArray);
             }
             catch (TimeoutException exception)
             {
                 // Here a timeout is not retried. The caller gets the fixed inactivity message,
                 // prefixed by the exception type name.
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -157,7 +157,7 @@ namespace KBpGadocBD
         {
             try
             {
-                return com.AS_GetProviderNames();
+                return channel.AS_GetProviderNames();
             }
             catch (FaultException exception)
             {
@@ -166,11 +166,11 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_GetProviderNames();
+                return channel.AS_GetProviderNames();
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -182,7 +182,7 @@ namespace KBpGadocBD
         {
             try
             {
-                return com.AS_GetParams(ProviderName, ref OwnerData);
+                return channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -191,11 +191,11 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_GetParams(ProviderName, ref OwnerData);
+                return channel.AS_GetParams(ProviderName, ref OwnerData);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -207,7 +207,7 @@ namespace KBpGadocBD
         {
             try
             {
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -216,11 +216,11 @@ namespace KBpGadocBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+                return channel.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -232,7 +232,7 @@ namespace KBpGadocBD
         {
             try
             {
-                com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+                channel.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
             }
             catch (FaultException exception)
             {
@@ -246,7 +246,7 @@ namespace KBpGadocBD
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -264,7 +264,7 @@ namespace KBpGadocBD
                 object[] dataOut;
                 // This cast requires an object[]. A DBNull or any other non-array input ends up in
                 // the general catch as a COMException.
-                int result = com.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
+                int result = channel.ProgramLogin((object[])p_data_in, out dataOut, out p_txtError);
                 p_data_out = dataOut;
                 return result;
             }
@@ -301,7 +301,7 @@ namespace KBpGadocBD
             try
             {
                 object[] dataOut;
-                int result = com.Generic(dataArray, out dataOut);
+                int result = channel.Generic(dataArray, out dataOut);
                 pDataOUT = dataOut;
                 return result;
             }
@@ -313,11 +313,11 @@ namespace KBpGadocBD
             {
                 // Generic does not reconnect after a communication failure. It reports the fixed
                 // inactivity message instead.
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + Message);
+                throw new COMException(exception.GetType().FullName + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -329,7 +329,7 @@ namespace KBpGadocBD
         {
             try
             {
-                return com.BuscarFechaServidor();
+                return channel.BuscarFechaServidor();
             }
             catch (FaultException exception)
             {
@@ -337,11 +337,11 @@ namespace KBpGadocBD
             }
             catch (CommunicationException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -353,7 +353,7 @@ namespace KBpGadocBD
         {
             try
             {
-                com.ActualizarSalidas(pStCodProg);
+                channel.ActualizarSalidas(pStCodProg);
             }
             catch (FaultException exception)
             {
@@ -361,11 +361,11 @@ namespace KBpGadocBD
             }
             catch (CommunicationException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -378,7 +378,7 @@ namespace KBpGadocBD
             try
             {
                 object[] dataOut;
-                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
+                channel.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out dataOut);
                 pDataOUT = dataOut;
             }
             catch (FaultException exception)
@@ -387,11 +387,11 @@ namespace KBpGadocBD
             }
             catch (CommunicationException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -403,7 +403,7 @@ namespace KBpGadocBD
         {
             try
             {
-                return com.GenerarRMT((object[])pDataIN);
+                return channel.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -411,11 +411,11 @@ namespace KBpGadocBD
             }
             catch (CommunicationException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -427,7 +427,7 @@ namespace KBpGadocBD
         {
             try
             {
-                com.AsignaEmpresa((object[])pDataIN);
+                channel.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException exception)
             {
@@ -435,11 +435,11 @@ namespace KBpGadocBD
             }
             catch (CommunicationException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException exception)
             {
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -452,7 +452,7 @@ namespace KBpGadocBD
             try
             {
                 object[] dataOut;
-                int result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                int result = channel.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
                 return result;
             }
@@ -466,7 +466,7 @@ namespace KBpGadocBD
                 // the first cast lives inside the try block.
                 InicializaServer();
                 object[] dataOut;
-                int result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                int result = channel.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
                 pDataOUT = dataOut;
                 return result;
             }
@@ -475,7 +475,7 @@ namespace KBpGadocBD
                 // The statement is not rerun after a timeout, because it may already have run on
                 // the server. The bridge only reconnects and logs in again.
                 InicializaServer();
-                throw new COMException(exception.GetType().FullName + "  " + Message);
+                throw new COMException(exception.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception exception)
             {
@@ -501,7 +501,7 @@ namespace KBpGadocBD
 
         /// <summary>
         /// Set_Appserver must be called before any other member, because every call goes through
-        /// com, which is null until this method runs. The arguments are stored so that
+        /// channel, which is null until this method runs. The arguments are stored so that
         /// InicializaServer can rebuild the channel later.
         /// </summary>
         public void Set_Appserver(string server, string service)
@@ -509,11 +509,11 @@ namespace KBpGadocBD
             g_server = server;
             g_service = service;
             // Each call creates a new channel, and the previous channel is aborted here.
-            if (com != null)
+            if (channel != null)
             {
-                ((IClientChannel)com).Abort();
+                ((IClientChannel)channel).Abort();
             }
-            com = new ServiceWrapper<IKBpGadocWCF>(server, service).Channel;
+            channel = new ServiceWrapper<IKBpGadocWCF>(server, service).Channel;
         }
 
         /// <summary>
@@ -522,15 +522,15 @@ namespace KBpGadocBD
         /// </summary>
         public void Dispose()
         {
-            if (com != null)
+            if (channel != null)
             {
-                if (((IClientChannel)com).State == CommunicationState.Faulted)
+                if (((IClientChannel)channel).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)com).Abort();
+                    ((IClientChannel)channel).Abort();
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    ((IClientChannel)channel).Close();
                 }
             }
         }
